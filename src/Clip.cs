@@ -200,8 +200,9 @@ namespace TubeLoader
             }
             catch (Exception ex)
             {
-                // Any failure in the lookup ends up here and yields the text "Error". Err is not
-                // set on this path.
+                // Any failure in the lookup ends up here and yields the text "Error". Err holds
+                // the failure's message.
+                Err = ex.Message;
                 return "Error";
             }
         }
@@ -237,10 +238,11 @@ namespace TubeLoader
             }
             catch (Exception ex)
             {
-                // If the check fails, a timestamp name is used instead. Its colons are replaced so
-                // that it stays a valid file name.
+                // If the check fails, a timestamp name is used instead. Its colons and slashes are
+                // replaced so that it stays a valid file name.
                 FileName = "YouTubeFile_" + DateTime.Now.ToString();
                 FileName = FileName.Replace(":", "-");
+                FileName = FileName.Replace("/", "-");
             }
 
             #endregion
