@@ -75,7 +75,7 @@ namespace TubeLoader
         {
             Count = 0;
             string text = input.Url;
-            if (text.Substring(0, 7).ToLower() != "http://")
+            if (text.Substring(0, 7).ToLower() != "http://" && !text.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 return 0;
             }

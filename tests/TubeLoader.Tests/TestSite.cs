@@ -9,7 +9,7 @@ using TubeLoader;
 
 /// <summary>
 /// Starts the stand-in of stubs/VideoSite once, on a free loopback port and a folder of its own,
-/// and makes it the proxy of every WebClient.
+/// and makes it the proxy of every WebClient, but for loopback addresses.
 /// </summary>
 static class TestSite
 {
@@ -18,7 +18,7 @@ static class TestSite
     static TestSite()
     {
         WebApplication app = VideoSite.Site.Start(Folder, "http://127.0.0.1:0");
-        WebRequest.DefaultWebProxy = new WebProxy(app.Urls.First());
+        WebRequest.DefaultWebProxy = new WebProxy(app.Urls.First(), true);
     }
 
     /// <summary>Writes a page of host pages.test and returns its address.</summary>

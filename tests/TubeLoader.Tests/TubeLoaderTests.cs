@@ -1,5 +1,13 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using TubeLoader;
 using Xunit;
 
@@ -36,6 +44,28 @@ public class TubeLoaderTests
         string file = Path.Combine(NewDir(), "page.html");
         File.WriteAllText(file, body);
         Assert.Equal(0, new TubeClips("file://" + file).Count);
+    }
+
+    [Fact]
+    public void ScanReadsAPageOverHttps()
+    {
+        TestSite.Clip("secureClip1", "Secure clip", "5_320x240");
+        X509Certificate2 cert;
+        using (RSA rsa = RSA.Create(2048))
+            cert = X509CertificateLoader.LoadPkcs12(new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
+        ServicePointManager.ServerCertificateValidationCallback = (s, c, ch, e) => c.GetCertHashString() == cert.GetCertHashString();
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Task.Run(() =>
+        {
+            using SslStream ssl = new SslStream(listener.AcceptTcpClient().GetStream());
+            ssl.AuthenticateAsServer(cert);
+            ssl.Read(new byte[4096]);
+            ssl.Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 31\r\nConnection: close\r\n\r\nhttp://youtu.be/secureClip1 end"));
+        });
+
+        Assert.Equal(1, new TubeClips("https://localhost:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/").Count);
     }
 
     [Fact]
