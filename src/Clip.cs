@@ -44,28 +44,28 @@ namespace TubeLoader
             GetVideoParam(ID);
             speedTimer = new Stopwatch();
         }
-        private event DownloadEventHandler DownloadProgress1;
+        private event DownloadEventHandler DownloadProgressChanged;
         public event DownloadEventHandler OnDownloadProgress
         {
-            add { DownloadProgress1 += value; }
-            remove { DownloadProgress1 -= value; }
+            add { DownloadProgressChanged += value; }
+            remove { DownloadProgressChanged -= value; }
         }
-        void ClipDownloadProgress(object Sender, EventArgs ex)
+        void ClipDownloadProgress(object Sender, EventArgs e)
         {
             // The timer runs only while downloading, because Pause stops it, so paused time is
             // left out of the speed.
             long elapsedTime = speedTimer.ElapsedMilliseconds;
-            DownloadArgs z = new DownloadArgs();
-            z.Percent = (int)((FileDownloader)Sender).TotalPercentage();
+            DownloadArgs args = new DownloadArgs();
+            args.Percent = (int)((FileDownloader)Sender).TotalPercentage();
             // Speed is bytes per second from bytes so far and elapsed milliseconds, e.g. 500000
             // bytes in 2000 ms gives 250000.
-            z.DownloadSpeed = (int)(((FileDownloader)Sender).TotalProgress * 1000d / elapsedTime);
-            z.Total = (int)((FileDownloader)Sender).TotalSize;
-            z.DownloadProgress = (int)((FileDownloader)Sender).TotalProgress;
-            z.Time = (int)elapsedTime;
+            args.DownloadSpeed = (int)(((FileDownloader)Sender).TotalProgress * 1000d / elapsedTime);
+            args.Total = (int)((FileDownloader)Sender).TotalSize;
+            args.DownloadProgress = (int)((FileDownloader)Sender).TotalProgress;
+            args.Time = (int)elapsedTime;
             // Invoke needs at least one OnDownloadProgress subscriber, so attach one before
             // calling Download.
-            DownloadProgress1.Invoke(this, z);
+            DownloadProgressChanged.Invoke(this, args);
         }
     
         private event FailEventHandler FailProgress;
