@@ -82,7 +82,7 @@ namespace TubeLoader
         }
         
         private event EventHandler CompleteProgress;
-        public event EventHandler OnDownloadComlpete
+        public event EventHandler OnDownloadComplete
         {
             add { CompleteProgress += value; }
             remove { CompleteProgress -= value; }

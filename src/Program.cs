@@ -32,7 +32,7 @@ namespace TubeLoader
             foreach (Clip clip in clips.Clips)
             {
                 clip.OnDownloadProgress += (s, e) => Console.WriteLine("{0}%  {1} of {2} bytes  {3} bytes/s", e.Percent, e.DownloadProgress, e.Total, e.DownloadSpeed);
-                clip.OnDownloadComlpete += (s, e) => { Console.WriteLine(clip.Title + " completed"); Done.Set(); };
+                clip.OnDownloadComplete += (s, e) => { Console.WriteLine(clip.Title + " completed"); Done.Set(); };
                 clip.OnDownloadFailed += (s, ex) => { Console.WriteLine(clip.Title + " failed: " + ex.Message); Done.Set(); };
                 Current = clip;
                 clip.Download(Dir, "", Qual);

@@ -56,7 +56,7 @@ class Events
     public Events(Clip clip, Action onFirst = null)
     {
         clip.OnDownloadProgress += (s, e) => { Progress.Add(e); if (Progress.Count == 1 && onFirst != null) onFirst(); };
-        clip.OnDownloadComlpete += (s, e) => Completed.Set();
+        clip.OnDownloadComplete += (s, e) => Completed.Set();
         clip.OnDownloadFailed += (s, e) => Failed.Set();
     }
 }
