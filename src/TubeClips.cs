@@ -82,13 +82,13 @@ namespace TubeLoader
             text = input.Body;
             
             string cliplink = "www.youtube.com/watch?v=";
-            string cliplinkEmDed= "www.youtube.com/v/";
+            string cliplinkEmbed= "www.youtube.com/v/";
             string cliplinkSh= "http://youtu.be/";
 
             // These are the same prefixes with "/" escaped as "\/", as they appear inside JSON in
             // page bodies.
             string cliplinkJSON = "www.youtube.com\\/watch?v=";
-            string cliplinkJSONDed = "www.youtube.com\\/v\\/";
+            string cliplinkJSONEmbed = "www.youtube.com\\/v\\/";
             string cliplinkJSONSh = "http:\\/\\/youtu.be\\/";
 
 
@@ -100,7 +100,7 @@ namespace TubeLoader
             while (AppendClipID(input.Url, cliplink, ref offset)) isUrl=true;
 
             offset = 0;
-            while (AppendClipID(input.Url, cliplinkEmDed, ref offset)) isUrl = true;
+            while (AppendClipID(input.Url, cliplinkEmbed, ref offset)) isUrl = true;
 
             offset = 0;
             while (AppendClipID(input.Url, cliplinkSh, ref offset)) isUrl = true;
@@ -114,7 +114,7 @@ namespace TubeLoader
             while (AppendClipID(input.Body, cliplink, ref offset));
 
             offset = 0;
-            while (AppendClipID(input.Body, cliplinkEmDed, ref offset));
+            while (AppendClipID(input.Body, cliplinkEmbed, ref offset));
 
             offset = 0;
             while (AppendClipID(input.Body, cliplinkSh, ref offset));
@@ -123,7 +123,7 @@ namespace TubeLoader
             while (AppendClipID(input.Body, cliplinkJSON, ref offset));
 
             offset = 0;
-            while (AppendClipID(input.Body, cliplinkJSONDed, ref offset));
+            while (AppendClipID(input.Body, cliplinkJSONEmbed, ref offset));
 
             offset = 0;
             while (AppendClipID(input.Body, cliplinkJSONSh, ref offset)) ;
@@ -133,13 +133,13 @@ namespace TubeLoader
             return Count;
         }
 
-        private bool AppendClipID(string Text, string t, ref int idx)
+        private bool AppendClipID(string Text, string prefix, ref int idx)
         {
             // idx is moved past the prefix so the next call searches further on and each loop
             // ends.
-            idx = Text.IndexOf(t, idx);
+            idx = Text.IndexOf(prefix, idx);
             if (idx == -1) return false;
-            idx += t.Length;
+            idx += prefix.Length;
 
             // A text ending less than IDLength characters after the prefix makes Substring throw,
             // which stops the whole scan.
