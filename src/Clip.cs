@@ -116,11 +116,7 @@ namespace TubeLoader
             string searchStr = "&" + ParamName + "=";
             int idx = input.IndexOf(searchStr);
             if (idx == -1 && input.Substring(0, ParamName.Length) != ParamName) return result;
-            string temp = input.Substring(idx + searchStr.Length);
-            string[] temp2 = temp.Split(new char[] { '&' });
-
-
-            return Uri.UnescapeDataString(temp2[0]);
+            return Uri.UnescapeDataString(input.Substring(idx + searchStr.Length).Split(new char[] { '&' })[0]);
 
         }
         public string GetVideoParam(string KeyID)
